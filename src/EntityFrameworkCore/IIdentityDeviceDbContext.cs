@@ -17,5 +17,6 @@ namespace Ixtetor.Galralin.IdentityDevice.EntityFrameworkCore
         /// </summary>
         DbSet<Device> Devices { get; set; }
         DbSet<DeviceActivation> DeviceActivations { get; set; }
+        DbSet<ApnToken> ApnTokens { get; set; }
     }
 }

@@ -19,6 +19,7 @@ public class IdentityDeviceDbContext : GalralinDbContext<IdentityDeviceDbContext
     /// </summary>
     public DbSet<Device> Devices { get; set; } = null!;
     public DbSet<DeviceActivation> DeviceActivations { get; set; } = null!;
+    public DbSet<ApnToken> ApnTokens { get; set; } = null!;
 
     public IdentityDeviceDbContext(DbContextOptions<IdentityDeviceDbContext> options)
         : base(options)
@@ -78,6 +79,13 @@ public static class IdentityDeviceDbContextModelCreatingExtensions
             // RefId is the only unique key here; inserting a duplicate activation reference throws
             // on SaveChanges.
             b.HasIndex(x => x.RefId).IsUnique();
+        });
+
+        builder.Entity<ApnToken>(b =>
+        {
+            b.ToTable(IdentityDeviceDbProperties.DbTablePrefix + "ApnTokens", IdentityDeviceDbProperties.DbSchema);
+            b.ConfigureByConvention();
+            b.Property(x => x.Token).HasColumnName(nameof(ApnToken.Token)).IsRequired();
         });
     }
 }
