@@ -71,12 +71,15 @@ public class DeviceActivationRepositoryTests : StartedModule<DeviceActivation, I
     [Fact]
     public async Task GetListByUserAsync_LeavesOutExceptIds_AndGetListByUsersAsyncTakesSeveralUsers()
     {
-        var first = NewActivation(UserA, "a", "R1");
-        await Seed(first, NewActivation(UserA, "b", "R2"), NewActivation(UserB, "c", "R3"),
+        var first = NewActivation(UserA, "a", "R1", new DateTime(2026, 1, 1));
+        await Seed(first, NewActivation(UserA, "b", "R2", new DateTime(2026, 1, 3)),
+            NewActivation(UserA, "c", "R5", new DateTime(2026, 1, 2)), NewActivation(UserB, "c", "R3"),
             NewActivation(Guid.NewGuid(), "d", "R4"));
 
-        Assert.Equal(["R2"], RefIds(await InScope(r => r.GetListByUserAsync(UserA, [first.Id]))));
-        Assert.Equal(["R1", "R2", "R3"], RefIds(await InScope(r => r.GetListByUsersAsync([UserA, UserB]))).Order());
+        Assert.Equal(["R2", "R5"], RefIds(await InScope(r => r.GetListByUserAsync(UserA, [first.Id]))));
+        Assert.Equal(["R5"], RefIds(await InScope(r => r.GetListByUserAsync(UserA, maxResultCount: 1, skipCount: 1))));
+        Assert.Equal(["R1", "R2", "R3", "R5"],
+            RefIds(await InScope(r => r.GetListByUsersAsync([UserA, UserB]))).Order());
         Assert.Empty(await InScope(r => r.GetListByUsersAsync([])));
     }
 

@@ -152,9 +152,10 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             // into a NOT IN list; a null or empty list adds no exclusion.
             var exceptIdsList = exceptIds?.ToList();
             var query = await GetQueryableAsync().ConfigureAwait(false);
-            // Results keep the store's order because no OrderBy is applied before PageBy.
+            // Ordered by the default sorting before PageBy, so pages are stable between calls.
             return await ApplyFilter(query, null, userId)
                 .WhereIf(exceptIdsList?.Count > 0, x => !exceptIdsList.Contains(x.Id))
+                .OrderBy(DeviceActivationConsts.GetDefaultSorting(false))
                 .PageBy(skipCount, maxResultCount)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
